@@ -1,0 +1,6 @@
+namespace Eldalia.Core.Services;
+
+public interface IQrDecoder
+{
+    Task<string?> DecodeAsync(byte[] imageBytes);
+}

@@ -1,0 +1,9 @@
+namespace Eldalia.Core.Services;
+
+/// <summary>
+/// Requests the vault key.
+/// </summary>
+public interface IVaultKeyProvider
+{
+    Task<VaultKeyResult> RequestKeyAsync();
+}

@@ -1,0 +1,12 @@
+using AppKit;
+using Foundation;
+using ObjCRuntime;
+
+namespace Eldalia.Mac.Ui;
+
+public enum SidebarLevel
+{
+    Category,
+    Issuer,
+    Account,
+}

@@ -228,7 +228,7 @@ public sealed class CloudBackupFlow
     {
         if (_sync.IsEnabled)
         {
-            await _sync.EnableAsync(password, reset: false);
+            await _sync.EnableAsync(password, syncNow: false);
             return "";
         }
         // Pads are Eldalia-protected (see IVaultLockService); turn sync on.
@@ -236,7 +236,7 @@ public sealed class CloudBackupFlow
         {
             return "";
         }
-        await _sync.EnableAsync(password, reset: false);
+        await _sync.EnableAsync(password, syncNow: false);
         return " Automatic sync is on: changes now flow between your devices.";
     }
 
@@ -254,7 +254,7 @@ public sealed class CloudBackupFlow
         }
         var status = await _ui.RunBusyAsync("Cloud Backup", "Syncing…", async () =>
         {
-            await _sync.EnableAsync(password, reset: true);
+            await _sync.EnableAsync(password, syncNow: true);
             return _sync.Status;
         });
         if (status.State != SyncState.Synced)

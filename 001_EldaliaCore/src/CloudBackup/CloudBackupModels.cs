@@ -24,11 +24,11 @@ public sealed record CloudRestoreResult(
     string BackupId,
     DateTimeOffset UpdatedAt);
 
-public sealed class CloudBackupException(CloudBackupError error, Exception? inner = null)
-    : Exception(error.ToString(), inner)
+public sealed class CloudBackupException(CloudBackupError error, string? detail = null)
+    : Exception(detail is null ? error.ToString() : $"{error}: {detail}")
 {
     public CloudBackupError Error { get; } = error;
 
-    public bool ShouldOfferSignup => Error is CloudBackupError.AccountNeedsSignup or
-        CloudBackupError.CloudVaultNotFound;
+    public bool ShouldOfferSignup => Error is CloudBackupError.LicenseInvalid or
+        CloudBackupError.LicenseExpired;
 }

@@ -447,7 +447,7 @@ public sealed class CloudBackupService : ICloudBackupService
             "not_registered" => CloudBackupError.NotRegistered,
             "conflict" => CloudBackupError.Conflict,
             _ => status == HttpStatusCode.TooManyRequests
-                ? CloudBackupError.RateLimited : CloudBackupError.ServerError,
+                ? CloudBackupError.TooManyAttempts : CloudBackupError.Server,
         };
     }
 

@@ -34,9 +34,9 @@ public interface ICloudBackupUi
     Task<string?> AskPasswordAsync(CloudPasswordMode mode, string primaryText);
 
     /// <summary>
-    /// Asks for the new sync password twice, or null when the person gave up.
+    /// Asks for the current sync password and a new one, or null when the person gave up.
     /// </summary>
-    Task<(string NewPassword, string ConfirmPassword)?> AskChangePasswordAsync();
+    Task<(string OldPassword, string NewPassword)?> AskChangePasswordAsync();
 
     /// <summary>
     /// Yes/no question.

@@ -1,7 +1,5 @@
 namespace Eldalia.Core.Licensing;
 
-public enum LicenseStatus { Valid, Expired, Unauthorized }
-
 public sealed record LicenseInfo(
     string Token,
     string ContactId,

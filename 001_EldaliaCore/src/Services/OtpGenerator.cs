@@ -1,5 +1,6 @@
 using Eldalia.Core.Models;
 using OtpNet;
+using OtpType = Eldalia.Core.Models.OtpType;
 
 namespace Eldalia.Core.Services;
 

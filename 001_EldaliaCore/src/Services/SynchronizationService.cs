@@ -2,7 +2,7 @@ using Eldalia.Core.Models;
 
 namespace Eldalia.Core.Services;
 
-public readonly record struct VaultKeyResult(VaultKeyStatus Status, byte[]? Key);
+public readonly record struct VaultKeyResult(VaultKeyStatus Status, byte[]? Key = null);
 
 public static class OrphanSecretFinder
 {

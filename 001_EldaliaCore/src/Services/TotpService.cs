@@ -119,7 +119,7 @@ public static class OtpAuthUri
         if (pad.Type == OtpType.Hotp)
         {
             sb.Append("&counter=");
-            sb.Append(pad.Counter + 1);
+            sb.Append(pad.Counter);
         }
 
         if (pad.Type == OtpType.Totp && pad.Period != 30)

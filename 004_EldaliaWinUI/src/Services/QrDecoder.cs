@@ -2,7 +2,9 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 
-namespace Eldalia.Core.Services;
+using Eldalia.Core.Services;
+
+namespace Eldalia.WinUI.Services;
 
 /// <summary>
 /// QR decoding from encoded image bytes: the Windows imaging decoder yields BGRA pixel data,

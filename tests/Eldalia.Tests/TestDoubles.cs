@@ -43,11 +43,19 @@ sealed class ManualTimer : ILockTimer
     public void Stop() { Delay = null; Callback = null; }
 }
 
+/// <summary>A clock the tests move by hand.</summary>
+sealed class Clock : TimeProvider
+{
+    public DateTimeOffset Now = DateTimeOffset.UtcNow;
+    public override DateTimeOffset GetUtcNow() => Now;
+}
+
 /// <summary>One device's vault, joined as the apps' ServiceRegistration joins it.</summary>
 sealed class Device : IDisposable
 {
     public readonly TempFolder Folder = new();
     public readonly UnlockSession Session = new();
+    public readonly Clock Clock;
     public readonly KeyProvider Keys = new();
     public readonly Prompts Prompts = new();
     public readonly ManualTimer Timer = new();
@@ -56,10 +64,11 @@ sealed class Device : IDisposable
     public readonly PadRepository Repository;
     private VaultLockService? _lock;
 
-    public Device()
+    public Device(Clock? clock = null)
     {
+        Clock = clock ?? new Clock();
         Store = new EncryptedFileSecretStore(Session, Folder);
-        Repository = new PadRepository(Store, Folder);
+        Repository = new PadRepository(Store, Folder, Clock);
     }
 
     // Built at first use, with the handlers added by then.

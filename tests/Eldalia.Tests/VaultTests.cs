@@ -119,12 +119,6 @@ public class VaultLockServiceTests : IDisposable
         public Task OnUnlockedAsync() { Runs++; return Task.CompletedTask; }
     }
 
-    private sealed class Clock : TimeProvider
-    {
-        public DateTimeOffset Now = DateTimeOffset.UtcNow;
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
-
     [Fact]
     public async Task UnlockRunsHandlersStartsTheTimerAndTellsOfTheChange()
     {

@@ -14,6 +14,7 @@ namespace Eldalia.Stubs
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             new CloudBackupStub().Map(app);
+            new LicenseStub().Map(app);
             return app;
         }
     }

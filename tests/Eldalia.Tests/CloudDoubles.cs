@@ -85,7 +85,7 @@ sealed class ScriptedUi : ICloudBackupUi
     public readonly List<CloudPasswordMode> Modes = [];
     public readonly List<string> Confirms = [];
     public readonly List<string> Messages = [];
-    public int SignInPrompts, Menus;
+    public int SignInPrompts, Menus, NoSubscriptionPrompts, SignupPagesOpened;
 
     public Task<CloudBackupChoice> ShowMenuAsync(CloudBackupStatus status, SyncStatus sync)
     {
@@ -124,11 +124,19 @@ sealed class ScriptedUi : ICloudBackupUi
         return Task.FromResult(SignInChoice);
     }
 
-    public Task<bool> PromptNoSubscriptionAsync() => Task.FromResult(false);
+    public Task<bool> PromptNoSubscriptionAsync()
+    {
+        NoSubscriptionPrompts++;
+        return Task.FromResult(true);
+    }
 
     public IDisposable ShowSignInWaiting(Action cancel) => new CancellationTokenSource();
 
-    public Task OpenSignupAsync() => Task.CompletedTask;
+    public Task OpenSignupAsync()
+    {
+        SignupPagesOpened++;
+        return Task.CompletedTask;
+    }
 }
 
 /// <summary>A device with Cloud Backup, joined as the apps' ServiceRegistration joins it.</summary>

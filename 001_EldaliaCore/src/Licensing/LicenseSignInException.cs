@@ -2,6 +2,9 @@ namespace Eldalia.Core.Licensing;
 
 public sealed class LicenseSignInException : Exception
 {
+    public LicenseSignInException(LicenseSignInError error, Exception? inner = null)
+        : base(error.ToString(), inner) => Error = error;
+
     public LicenseSignInError Error { get; }
 
     // The product-specific cue today: the account carries no entitlement —

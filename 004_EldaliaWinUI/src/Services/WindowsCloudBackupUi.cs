@@ -149,7 +149,7 @@ public sealed class WindowsCloudBackupUi : ICloudBackupUi
         {
             ContentDialogResult.Primary => SignInPromptChoice.SignIn,
             ContentDialogResult.Secondary => SignInPromptChoice.SignUp,
-            _ => SignInPromptChoice.Cancel,
+            _ => SignInPromptChoice.NotNow,
         };
     }
 

@@ -135,14 +135,15 @@ public static class Dialogs
     }
 
     public static async Task<string?> PasswordAsync(string title, string message, string primaryText,
-        bool confirm, int minLength = 0)
+        bool confirm = false, int minimumLength = 0, bool allowEmpty = false)
     {
         // confirmed-new, or plain
         FormField[] fields = confirm
             ? [new FormField("Password", Password: true), new FormField("Confirm password", Password: true)]
             : [new FormField("Password", Password: true)];
         string[]? values = await FormAsync(title, message, primaryText, fields,
-            v => confirm ? CloudPasswordPolicy.ValidateNew(v[0], v[1]) : CloudPasswordPolicy.ValidateExisting(v[0]));
+            v => confirm ? CloudPasswordPolicy.ValidateNew(v[0], v[1])
+                : allowEmpty ? null : CloudPasswordPolicy.ValidateExisting(v[0]));
         return values?[0];
     }
 

@@ -9,7 +9,7 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
 {
     public async Task<CloudBackupChoice> ShowMenuAsync(CloudBackupStatus status, SyncStatus sync)
     {
-        var choice = CloudBackupChoice.Close;
+        var choice = CloudBackupChoice.None;
         var message = status.Registered
             ? status.BackupExists
                 ? $"Last backup: {status.UpdatedAt?.ToLocalTime():f}."
@@ -35,17 +35,17 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
             button.BezelStyle = NSBezelStyle.Rounded;
             stack.AddArrangedSubview(button);
         }
-        Add("Back up now", CloudBackupChoice.Backup);
+        Add("Back up now", CloudBackupChoice.BackUp);
         if (status.BackupExists)
         {
             Add("Restore from backup…", CloudBackupChoice.Restore);
             stack.AddArrangedSubview(NSTextField.CreateLabel(sync.Text));
-            if (sync.State == SyncState.NotConfigured)
-                Add("Turn on automatic sync…", CloudBackupChoice.EnableSync);
+            if (sync.State == SyncState.Off)
+                Add("Turn on automatic sync…", CloudBackupChoice.TurnSyncOn);
             else
             {
-                Add("Sync now", CloudBackupChoice.Sync);
-                Add("Turn off automatic sync", CloudBackupChoice.StopSync);
+                Add("Sync now", CloudBackupChoice.SyncNow);
+                Add("Turn off automatic sync", CloudBackupChoice.TurnSyncOff);
             }
         }
         if (status.Registered)
@@ -74,7 +74,7 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
             : Dialogs.PasswordAsync("Cloud password", "Enter your cloud password.",
                 primaryText, confirm: false, minimumLength: 0);
 
-    public async Task<(string CurrentPassword, string NewPassword)?> AskChangePasswordAsync()
+    public async Task<(string OldPassword, string NewPassword)?> AskChangePasswordAsync()
     {
         var values = await Dialogs.FormAsync("Change cloud password",
             "Your new password needs at least 12 characters.",
@@ -140,7 +140,7 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
         var sheet = new Dialogs.ProgressSheet(
             "Sign in",
             "Finish signing in using the page that opened in your browser…",
-            indeterminate: false, value: 0, onCancel: () =>
+            determinate: true, cancel: () =>
             {
                 closer?.Dispose();
                 cancel();

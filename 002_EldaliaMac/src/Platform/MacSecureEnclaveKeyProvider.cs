@@ -29,7 +29,7 @@ public sealed class MacSecureEnclaveKeyProvider(IAppDataFolder folder) : IVaultK
         catch (Exception ex)
         {
             Console.Error.WriteLine($"[vault] {ex}");
-            return new(VaultKeyStatus.Corrupt, null);
+            return new(VaultKeyStatus.Failed, null);
         }
     });
 
@@ -67,10 +67,10 @@ public sealed class MacSecureEnclaveKeyProvider(IAppDataFolder folder) : IVaultK
         if (wrapped is null)
         {
             Delete();
-            return new(VaultKeyStatus.Corrupt, null);
+            return new(VaultKeyStatus.Failed, null);
         }
         File.WriteAllBytes(WrappedKeyPath, wrapped.ToArray());
-        return new(VaultKeyStatus.Ok, SecretCrypto.DeriveKey(secret));
+        return new(VaultKeyStatus.Success, SecretCrypto.DeriveKey(secret));
     }
 
     private VaultKeyResult Unwrap()
@@ -85,9 +85,9 @@ public sealed class MacSecureEnclaveKeyProvider(IAppDataFolder folder) : IVaultK
         {
             var code = error?.Code;
             var canceled = code == ErrSecAuthFailed || code == ErrSecUserCanceled;
-            return canceled ? new(VaultKeyStatus.Canceled, null) : Reset();
+            return canceled ? new(VaultKeyStatus.Cancelled, null) : Reset();
         }
-        return new(VaultKeyStatus.Ok, SecretCrypto.DeriveKey(secret.ToArray()));
+        return new(VaultKeyStatus.Success, SecretCrypto.DeriveKey(secret.ToArray()));
     }
 
     /// <summary>Discards the enclave key and the wrapped secret; whatever they protected can no
@@ -96,7 +96,7 @@ public sealed class MacSecureEnclaveKeyProvider(IAppDataFolder folder) : IVaultK
     {
         Delete();
         if (File.Exists(WrappedKeyPath)) File.Delete(WrappedKeyPath);
-        return new(VaultKeyStatus.Corrupt, null);
+        return new(VaultKeyStatus.Failed, null);
     }
 
     private static SecKey? FindKey()

@@ -187,7 +187,7 @@ public sealed class DetailView : NSView
         _content.Hidden = locked || Pad == null;
         _welcome.Hidden = locked || Pad != null;
         _commands.Hidden = locked || Pad == null;
-        _next.Hidden = Pad is not { Type: OtpType.Challenge };
+        _next.Hidden = Pad is not { Type: OtpType.Hotp };
     }
 
     public void Refresh()
@@ -201,14 +201,14 @@ public sealed class DetailView : NSView
         _note.StringValue = pad.Note;
         _note.Hidden = string.IsNullOrWhiteSpace(pad.Note);
         _bar.Maximum = pad.Period;                    // the countdown strip only makes sense for time-based pads
-        _countdown.Hidden = pad.Type != OtpType.Time;
+        _countdown.Hidden = pad.Type != OtpType.Totp;
         RefreshCode();
         RefreshRemaining();
     }
 
     private void OnTick()
     {
-        if (Pad is { Type: OtpType.Time })
+        if (Pad is { Type: OtpType.Totp })
         {
             RefreshCode();
             RefreshRemaining();
@@ -246,7 +246,7 @@ public sealed class DetailView : NSView
     private void RefreshRemaining()
     {
         var pad = Pad;
-        if (pad == null || pad.Type != OtpType.Time)
+        if (pad == null || pad.Type != OtpType.Totp)
             return;
         int seconds = _generator.GetRemainingSeconds(pad);
         _bar.Value = seconds;

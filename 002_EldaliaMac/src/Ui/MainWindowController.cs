@@ -24,6 +24,46 @@ public sealed class MainWindowController : NSWindowController
     private string? _selectedKey;
     private bool _rebuilding;
 
+    public MainWindowController(
+        IPadRepository repository,
+        IVaultLockService vaultLock,
+        IOtpGenerator generator,
+        PadActions actions,
+        CloudBackupFlow cloud)
+        : base(new NSWindow(
+            new CoreGraphics.CGRect(0, 0, 960, 620),
+            NSWindowStyle.Titled | NSWindowStyle.Closable | NSWindowStyle.Miniaturizable
+                | NSWindowStyle.Resizable | NSWindowStyle.FullSizeContentView,
+            NSBackingStore.Buffered,
+            false))
+    {
+        _repository = repository;
+        _source = new SidebarDataSource(repository);
+
+        var column = new NSTableColumn("pad");
+        _outline = new NSOutlineView { HeaderView = null, BackgroundColor = NSColor.Clear };
+        _outline.AddColumn(column);
+        _outline.OutlineTableColumn = column;
+        _outline.DataSource = _source;
+        _outline.Delegate = new OutlineDelegate(this);
+
+        _detail = new DetailView(repository, generator, vaultLock, actions);
+        _sidebar = new SidebarView(_outline, actions, cloud);
+        _split = new NSSplitView { IsVertical = true, DividerStyle = NSSplitViewDividerStyle.Thin };
+        _split.AddArrangedSubview(_sidebar);
+        _split.AddArrangedSubview(_detail);
+
+        MainWindow.Title = "Eldalia";
+        MainWindow.TitlebarAppearsTransparent = true;
+        MainWindow.TitleVisibility = NSWindowTitleVisibility.Hidden;
+        MainWindow.ContentView = _split;
+        MainWindow.Center();
+
+        repository.Changed += OnPadsChanged;
+        vaultLock.StateChanged += OnDetailRefresh;
+        Rebuild();
+    }
+
     public NSWindow MainWindow => Window!;
 
     public OtpPad? SelectedPad => _detail.Pad;

@@ -39,7 +39,7 @@ public sealed class PadActions(
             return;
         var pad = new OtpPad
         {
-            Type = OtpType.Time,
+            Type = OtpType.Totp,
             Issuer = values[0].Trim(),
             AccountName = values[1].Trim(),
             AccountNameDisplay = values[1].Trim(),
@@ -192,7 +192,7 @@ public sealed class PadActions(
 
     public async Task NextAsync(OtpPad pad, Action refresh)
     {
-        if (pad is not null && pad.Type == OtpType.Counter && await vaultLock.EnsureUnlockedAsync())
+        if (pad is not null && pad.Type == OtpType.Hotp && await vaultLock.EnsureUnlockedAsync())
         {
             pad.Counter++;
             await repository.SaveAsync(pad);
@@ -206,7 +206,7 @@ public sealed class PadActions(
             return;
         // Counter is only exposed for HOTP pads — editing it on a TOTP pad would
         // persist a meaningless value that never changes what's generated.
-        var fields = pad.Type == OtpType.Counter
+        var fields = pad.Type == OtpType.Hotp
             ? new[]
             {
                 new FormField("Account name", Initial: pad.AccountNameDisplay),

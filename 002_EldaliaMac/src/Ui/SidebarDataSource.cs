@@ -24,8 +24,8 @@ public sealed class SidebarDataSource : NSOutlineViewDataSource
         _roots = [];
         (OtpType type, string label)[] categories =
         [
-            (OtpType.TimeBased, "Time-based"),
-            (OtpType.CounterBased, "Counter-based"),
+            (OtpType.Totp, "Time-based"),
+            (OtpType.Hotp, "Counter-based"),
         ];
         foreach ((OtpType type, string label) in categories)
         {

@@ -88,6 +88,20 @@ public class PadRepositoryTests : IDisposable
     }
 
     [Fact]
+    public async Task LegacySecretsMoveIntoTheEncryptedStore()
+    {
+        await _device.Lock.EnsureUnlockedAsync();
+        using var folder = new TempFolder();
+        var legacy = new EncryptedFileSecretStore(_device.Session, folder);
+        legacy.Save("ACME:lou", "JBSWY3DPEHPK3PXP");
+
+        Eldalia.WinUI.Services.LegacyVaultMigrator.Migrate(legacy, _device.Store);
+
+        Assert.Empty(legacy.ListKeys());
+        Assert.Equal("JBSWY3DPEHPK3PXP", _device.Store.TryGet("ACME:lou"));
+    }
+
+    [Fact]
     public async Task LockedSessionHidesSecretsAndRefusesNewOnes()
     {
         await _device.Lock.EnsureUnlockedAsync();

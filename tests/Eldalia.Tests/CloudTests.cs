@@ -1,5 +1,6 @@
 using Eldalia.Core.CloudBackup;
 using Eldalia.Core.Models;
+using Eldalia.Core.Models.Aegis;
 using Eldalia.Core.Services;
 using Eldalia.Core.Sync;
 
@@ -9,15 +10,13 @@ public class CloudBackupServiceTests : CloudTestBase
 {
     private const string Password = "a long cloud password";
 
-    private static async Task<OtpPad> AddAsync(CloudDevice device, string issuer, string account = "me")
+    private static async Task AddAsync(CloudDevice device, string issuer, string account = "me")
     {
         await device.Device.Lock.EnsureUnlockedAsync();
-        var pad = new OtpPad { Issuer = issuer, AccountName = account };
-        await device.Repository.AddAsync(pad, "JBSWY3DPEHPK3PXP");
-        return pad;
+        await device.Repository.AddAsync(new OtpPad { Issuer = issuer, AccountName = account }, "JBSWY3DPEHPK3PXP");
     }
 
-    private static List<Eldalia.Core.Models.Aegis.AegisEntry> EntriesOf(CloudDevice device) =>
+    private static List<AegisEntry> EntriesOf(CloudDevice device) =>
         device.Repository.Pads.Select(p => AegisEntryMapper.FromPad(p, device.Repository.GetSecret(p))).ToList();
 
     [Fact]
@@ -186,7 +185,7 @@ public class CloudBackupFlowTests : CloudTestBase
     public async Task WithoutALicenceTheFlowOffersSignIn()
     {
         var device = NewDevice(licence: null);
-        device.Ui.SignInChoice = Eldalia.Core.CloudBackup.SignInPromptChoice.SignIn;
+        device.Ui.SignInChoice = SignInPromptChoice.SignIn;
 
         await ChooseAsync(device, CloudBackupChoice.None);
 

@@ -1,5 +1,6 @@
 using Eldalia.Core.CloudBackup;
 using Eldalia.Core.Licensing;
+using Eldalia.Core.Models;
 using Eldalia.Core.Services;
 using Eldalia.Core.Sync;
 using Eldalia.Opaque;
@@ -163,6 +164,13 @@ sealed class CloudDevice : IDisposable
     }
 
     public IPadRepository Repository => Device.Repository;
+
+    /// <summary>Unlocks the vault and adds a pad, as the Add from setup key job does.</summary>
+    public async Task AddPadAsync(string issuer, string account = "me", OtpType type = OtpType.Totp)
+    {
+        await Device.Lock.EnsureUnlockedAsync();
+        await Repository.AddAsync(new OtpPad { Type = type, Issuer = issuer, AccountName = account }, "JBSWY3DPEHPK3PXP");
+    }
 
     public void Dispose()
     {

@@ -10,12 +10,6 @@ public class CloudBackupServiceTests : CloudTestBase
 {
     private const string Password = "a long cloud password";
 
-    private static async Task AddAsync(CloudDevice device, string issuer, string account = "me")
-    {
-        await device.Device.Lock.EnsureUnlockedAsync();
-        await device.Repository.AddAsync(new OtpPad { Issuer = issuer, AccountName = account }, "JBSWY3DPEHPK3PXP");
-    }
-
     private static List<AegisEntry> EntriesOf(CloudDevice device) =>
         device.Repository.Pads.Select(p => AegisEntryMapper.FromPad(p, device.Repository.GetSecret(p))).ToList();
 
@@ -23,8 +17,8 @@ public class CloudBackupServiceTests : CloudTestBase
     public async Task BackupRestoresOnASecondDevice()
     {
         var first = NewDevice();
-        await AddAsync(first, "ACME", "alice");
-        await AddAsync(first, "Initech", "bob");
+        await first.AddPadAsync("ACME", "alice");
+        await first.AddPadAsync("Initech", "bob");
         await first.Cloud.BackUpAsync(Password, EntriesOf(first));
 
         var restored = await NewDevice().Cloud.RestoreAsync(Password);
@@ -47,7 +41,7 @@ public class CloudBackupServiceTests : CloudTestBase
     public async Task ChangedPasswordRestoresAndTheOldOneFails()
     {
         var device = NewDevice();
-        await AddAsync(device, "ACME");
+        await device.AddPadAsync("ACME");
         await device.Cloud.BackUpAsync(Password, EntriesOf(device));
 
         await device.Cloud.ChangePasswordAsync(Password, "the new cloud password");
@@ -78,14 +72,6 @@ public class CloudBackupServiceTests : CloudTestBase
 
 public class CloudBackupFlowTests : CloudTestBase
 {
-    private static async Task<CloudDevice> WithPadsAsync(CloudDevice device, params string[] issuers)
-    {
-        await device.Device.Lock.EnsureUnlockedAsync();
-        foreach (var issuer in issuers)
-            await device.Repository.AddAsync(new OtpPad { Issuer = issuer, AccountName = "me" }, "JBSWY3DPEHPK3PXP");
-        return device;
-    }
-
     private static async Task ChooseAsync(CloudDevice device, CloudBackupChoice choice)
     {
         device.Ui.Choice = choice;
@@ -95,7 +81,9 @@ public class CloudBackupFlowTests : CloudTestBase
 
     private async Task<CloudDevice> BackedUpAsync()
     {
-        var device = await WithPadsAsync(NewDevice(), "ACME", "Initech");
+        var device = NewDevice();
+        await device.AddPadAsync("ACME");
+        await device.AddPadAsync("Initech");
         await ChooseAsync(device, CloudBackupChoice.BackUp);
         return device;
     }
@@ -115,7 +103,7 @@ public class CloudBackupFlowTests : CloudTestBase
     public async Task RestoreAddsThePadsAndAsksFirstForAnOlderBackup()
     {
         await BackedUpAsync();
-        var second = await WithPadsAsync(NewDevice());
+        var second = NewDevice();
         second.Settings.LastBackupUpdatedAt = DateTimeOffset.UtcNow.AddHours(1).ToString("O");
 
         await ChooseAsync(second, CloudBackupChoice.Restore);
@@ -161,7 +149,8 @@ public class CloudBackupFlowTests : CloudTestBase
     [Fact]
     public async Task TurnSyncOnSyncsAtOnce()
     {
-        var device = await WithPadsAsync(NewDevice(), "ACME");
+        var device = NewDevice();
+        await device.AddPadAsync("ACME");
         await device.Cloud.BackUpAsync(device.Ui.Password!, []);
 
         await ChooseAsync(device, CloudBackupChoice.TurnSyncOn);
@@ -204,15 +193,12 @@ public class CloudSyncTests : CloudTestBase
         var device = NewDevice(clock: _clock);
         await device.Device.Lock.EnsureUnlockedAsync();
         foreach (var issuer in issuers)
-            await AddAsync(device, issuer);
+            await device.AddPadAsync(issuer);
         if (!(await device.Cloud.GetStatusAsync()).Registered)
             await device.Cloud.BackUpAsync(Password, []);
         await device.Sync.EnableAsync(Password);
         return device;
     }
-
-    private static Task AddAsync(CloudDevice device, string issuer, OtpType type = OtpType.Totp) =>
-        device.Repository.AddAsync(new OtpPad { Type = type, Issuer = issuer, AccountName = "me" }, "JBSWY3DPEHPK3PXP");
 
     private async Task EditAsync(CloudDevice device, Action<OtpPad> edit)
     {
@@ -243,7 +229,7 @@ public class CloudSyncTests : CloudTestBase
         var a = await JoinAsync("X");
         var b = await JoinAsync();
         _clock.Now += TimeSpan.FromSeconds(1);
-        await AddAsync(a, "Y");
+        await a.AddPadAsync("Y");
         await b.Repository.RemoveAsync(b.Repository.Pads.Single(p => p.Issuer == "X"));
 
         await SyncAsync(a, b, a);
@@ -270,7 +256,7 @@ public class CloudSyncTests : CloudTestBase
     public async Task AnHotpCounterKeepsTheHigherOne()
     {
         var a = await JoinAsync();
-        await AddAsync(a, "H", OtpType.Hotp);
+        await a.AddPadAsync("H", type: OtpType.Hotp);
         await SyncAsync(a);
         var b = await JoinAsync();
         await EditAsync(a, pad => pad.Counter = 5);
@@ -333,8 +319,8 @@ public class CloudSyncTests : CloudTestBase
     {
         var a = await JoinAsync("X");
         var b = await JoinAsync();
-        await AddAsync(a, "Y");
-        await AddAsync(b, "Z");
+        await a.AddPadAsync("Y");
+        await b.AddPadAsync("Z");
         a.Hook.Before = async request =>
         {
             if (request.Method != HttpMethod.Put) return;
@@ -355,7 +341,7 @@ public class CloudSyncTests : CloudTestBase
         var b = await JoinAsync();
 
         var uploaded = SyncedAsync(a.Sync);
-        await AddAsync(a, "Y");
+        await a.AddPadAsync("Y");
         await uploaded;
         b.Device.Lock.Lock();
         var downloaded = SyncedAsync(b.Sync);

@@ -5,7 +5,6 @@ namespace Eldalia.WinUI.Views.Dialogs;
 /// <summary>A new cloud password (typed twice) or the existing one, checked by <see cref="CloudPasswordPolicy"/>.</summary>
 public sealed class CloudPasswordDialog : FormDialog
 {
-    private readonly CloudPasswordMode _mode;
     private readonly PasswordBox _password;
     private readonly PasswordBox? _confirm;
 
@@ -16,7 +15,6 @@ public sealed class CloudPasswordDialog : FormDialog
             : "Enter your cloud password.",
         primaryText)
     {
-        _mode = mode;
         _password = Add(new PasswordBox { Header = "Password" });
         if (mode == CloudPasswordMode.Create)
         {
@@ -26,7 +24,8 @@ public sealed class CloudPasswordDialog : FormDialog
 
     public string Password => _password.Password;
 
-    protected override string? Validate() => _mode == CloudPasswordMode.Create
-        ? CloudPasswordPolicy.ValidateNew(_password.Password, _confirm!.Password)
-        : CloudPasswordPolicy.ValidateExisting(_password.Password);
+    // Only a new password has a confirmation box.
+    protected override string? Validate() => _confirm is null
+        ? CloudPasswordPolicy.ValidateExisting(_password.Password)
+        : CloudPasswordPolicy.ValidateNew(_password.Password, _confirm.Password);
 }

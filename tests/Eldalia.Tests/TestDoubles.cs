@@ -54,7 +54,7 @@ sealed class Clock : TimeProvider
 sealed class Device : IDisposable
 {
     public readonly TempFolder Folder = new();
-    public readonly UnlockSession Session = new();
+    public readonly UnlockSession Session;
     public readonly Clock Clock;
     public readonly KeyProvider Keys = new();
     public readonly Prompts Prompts = new();
@@ -67,6 +67,7 @@ sealed class Device : IDisposable
     public Device(Clock? clock = null)
     {
         Clock = clock ?? new Clock();
+        Session = new UnlockSession(Clock);
         Store = new EncryptedFileSecretStore(Session, Folder);
         Repository = new PadRepository(Store, Folder, Clock);
     }

@@ -173,17 +173,16 @@ public class VaultLockServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task TimerLocksAndTheSessionExpiresOnItsOwn()
+    public async Task TimerLocksAfterTheSessionExpiredAndTellsOfTheChange()
     {
         await _device.Lock.EnsureUnlockedAsync();
+        _device.Clock.Now += _device.Timer.Delay!.Value;
+        Assert.Null(_device.Session.Key);
         _device.Timer.Callback!();
+
         Assert.True(_device.Lock.IsLocked);
         Assert.Equal(2, _stateChanges);
-
-        var clock = new Clock();
-        var session = new UnlockSession(clock);
-        session.Unlock(new byte[32]);
-        clock.Now += UnlockSession.DefaultTimeout;
-        Assert.Null(session.Key);
+        _device.Lock.Lock();
+        Assert.Equal(2, _stateChanges);
     }
 }

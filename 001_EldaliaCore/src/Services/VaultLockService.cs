@@ -10,6 +10,8 @@ public sealed class VaultLockService : IVaultLockService
     private readonly ILockTimer _timer;
     private readonly IReadOnlyList<IUnlockHandler> _handlers;
     private Task<bool>? _pending;
+    // Whether the apps were told of an unlock: the session may drop its key on its own at expiry.
+    private bool _unlocked;
 
     public VaultLockService(UnlockSession session, IVaultKeyProvider keys,
         IVaultPrompts prompts, ILockTimer timer, IEnumerable<IUnlockHandler> handlers)
@@ -40,7 +42,8 @@ public sealed class VaultLockService : IVaultLockService
     public void Lock()
     {
         _timer.Stop();
-        var wasUnlocked = _session.IsUnlocked;
+        var wasUnlocked = _unlocked;
+        _unlocked = false;
         _session.Lock();
         if (wasUnlocked)
         {
@@ -62,6 +65,7 @@ public sealed class VaultLockService : IVaultLockService
                         await handler.OnUnlockedAsync();
                     }
                     _timer.Start(_session.Timeout, Lock);
+                    _unlocked = true;
                     StateChanged?.Invoke();
                     return true;
 

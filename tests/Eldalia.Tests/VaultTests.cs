@@ -39,7 +39,7 @@ public class PadRepositoryTests : IDisposable
     }
 
     [Fact]
-    public async Task DeletedPadLosesItsSecretAndLeavesATombstone()
+    public async Task DeletedPadLosesItsSecretAndLeavesATombstoneUntilItIsAddedAgain()
     {
         await _device.Lock.EnsureUnlockedAsync();
         var pad = await AddAsync("ACME", "gus");
@@ -49,6 +49,9 @@ public class PadRepositoryTests : IDisposable
         var reloaded = await ReloadAsync();
         Assert.Empty(reloaded.Pads);
         Assert.True(reloaded.CreateSyncSnapshot().Deleted.ContainsKey("ACME:gus"));
+
+        await AddAsync("ACME", "gus");
+        Assert.Empty((await ReloadAsync()).CreateSyncSnapshot().Deleted);
     }
 
     [Fact]

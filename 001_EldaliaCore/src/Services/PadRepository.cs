@@ -91,6 +91,7 @@ public sealed class PadRepository : IPadRepository
     {
         Upsert(pad, secret);
         await PersistPadsAsync();
+        await PersistSyncStateAsync();
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -119,6 +120,7 @@ public sealed class PadRepository : IPadRepository
         }
 
         await PersistPadsAsync();
+        await PersistSyncStateAsync();
         Changed?.Invoke(this, EventArgs.Empty);
     }
 

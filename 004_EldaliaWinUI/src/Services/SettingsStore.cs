@@ -79,8 +79,8 @@ public static class SettingsStore
     }
 
     /// <summary>
-    /// Persisted automatic-cloud-sync backup password, kept in plain local
-    /// settings: it persists across launches but is not encrypted at rest.
+    /// Persisted automatic-cloud-sync backup password, as the sync service
+    /// stores it: wrapped under the vault key, never in plain text.
     /// </summary>
     public static string? CloudSyncPassword
     {

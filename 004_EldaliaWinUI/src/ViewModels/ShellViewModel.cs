@@ -304,8 +304,14 @@ public sealed partial class ShellViewModel : ObservableObject
                 return;
             }
         }
-        await StoreEntriesAsync(parsed, progress);
-        progress.Hide();
+        try
+        {
+            await StoreEntriesAsync(parsed, progress);
+        }
+        finally
+        {
+            progress.Hide();
+        }
     }
     /// <summary>Unlocks an encrypted vault, reprompting until the password fits.</summary>
     private async Task<IReadOnlyList<AegisEntry>?> UnlockAsync(string json, ImportProgressDialog progress)

@@ -142,7 +142,8 @@ public static class Dialogs
             ? [new FormField("Password", Password: true), new FormField("Confirm password", Password: true)]
             : [new FormField("Password", Password: true)];
         string[]? values = await FormAsync(title, message, primaryText, fields,
-            v => confirm ? CloudPasswordPolicy.ValidateNew(v[0], v[1])
+            v => v[0].Length < minimumLength ? $"Password must be at least {minimumLength} characters."
+                : confirm ? CloudPasswordPolicy.ValidateNew(v[0], v[1])
                 : allowEmpty ? null : CloudPasswordPolicy.ValidateExisting(v[0]));
         return values?[0];
     }

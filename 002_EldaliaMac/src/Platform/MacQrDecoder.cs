@@ -7,7 +7,7 @@ using Eldalia.Core.Services;
 namespace Eldalia.Mac.Platform;
 
 /// <summary>Decodes a QR code from an image using ImageIO. The image is scaled down to at most
-/// 2400 pixels a side, rendered to 8-bit grayscale and handed to the shared QR scanner.</summary>
+/// 2400 pixels a side, rendered over white to 8-bit grayscale and handed to the shared QR scanner.</summary>
 public sealed class MacQrDecoder : IQrDecoder
 {
     private const int MaxSide = 2400;
@@ -23,6 +23,7 @@ public sealed class MacQrDecoder : IQrDecoder
         var width = Math.Max(1, (int)(image.Width * scale));
         var height = Math.Max(1, (int)(image.Height * scale));
         var pixels = new byte[width * height];
+        Array.Fill(pixels, byte.MaxValue); // transparent areas read as white, not black
         using var gray = CGColorSpace.CreateDeviceGray();
         unsafe
         {

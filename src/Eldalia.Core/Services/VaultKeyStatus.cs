@@ -4,3 +4,5 @@ namespace Eldalia.Core.Services;
 /// Outcome of a vault key request.
 /// </summary>
 public enum VaultKeyStatus { Success, Unsupported, Cancelled, Failed }
+
+public readonly record struct VaultKeyResult(VaultKeyStatus Status, byte[]? Key = null);

@@ -2,8 +2,6 @@ using Eldalia.Core.Models;
 
 namespace Eldalia.Core.Services;
 
-public readonly record struct VaultKeyResult(VaultKeyStatus Status, byte[]? Key = null);
-
 public static class OrphanSecretFinder
 {
     /// <summary>

@@ -2,8 +2,8 @@ using System.Text.Json.Serialization;
 
 namespace Eldalia.Core.Models.Aegis;
 
-// The on-disk envelope (S2 §7.2). Maubourgne writes the same envelope
-// itself (S4 §5.4) — one shape for Aegis and Eldalia.
+// The on-disk envelope. Maubourgne writes the same envelope
+// itself — one shape for Aegis and Eldalia.
 public sealed class AegisVaultFile
 {
     [JsonPropertyName("version")] public int Version { get; set; } = 1;

@@ -207,8 +207,7 @@ public sealed class CloudBackupFlow
         {
             return;
         }
-        var pads = result.Entries.Select(AegisEntryMapper.ToPad).ToList();
-        var items = pads.Select(r => (r.Pad, r.Secret)).ToList();
+        var items = result.Entries.Select(AegisEntryMapper.ToPad).Select(r => (r.Pad, r.Secret)).ToList();
         await _ui.RunProgressAsync(
             "Restore from Cloud Backup",
             "Restoring",

@@ -106,8 +106,7 @@ public sealed class MacSecureEnclaveKeyProvider(IAppDataFolder folder) : IVaultK
             ApplicationTag = NSData.FromString(KeyTag),
             KeyType = SecKeyType.ECSecPrimeRandom
         };
-        var result = SecKeyChain.QueryAsConcreteType(query, out _);
-        return result as SecKey;
+        return SecKeyChain.QueryAsConcreteType(query, out _) as SecKey;
     }
 
     private static void Delete() => SecKeyChain.Remove(new SecRecord(SecKind.Key)

@@ -181,9 +181,9 @@ namespace Eldalia.Mac
 
                 // AppKit numbers responses by the order the buttons were added, so First is Sign
                 // in and Second is Sign up.
-                long response = await Dialogs.RunAsync(alert);
+                var response = await Dialogs.RunAsync(alert);
 
-                if (response == (long)NSAlertButtonReturn.First) 
+                if (response == Dialogs.First) 
                 { 
                     // Sign in  
                     var flow = Service<Eldalia.Core.CloudBackup.CloudBackupFlow>(); 
@@ -194,7 +194,7 @@ namespace Eldalia.Mac
                     continue; 
                 } 
                 
-                if (response == (long)NSAlertButtonReturn.Second) 
+                if (response == Dialogs.Second) 
                 { 
                     // Opens the sign-up page in the default browser and leaves the welcome flag
                     // unset.

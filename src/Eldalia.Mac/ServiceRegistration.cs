@@ -29,20 +29,20 @@ internal static class ServiceRegistration
         services.AddSingleton<IVaultLockService, VaultLockService>();
         services.AddSingleton<IPadRepository, PadRepository>();
 
-        services.AddSingleton<Eldalia.Core.Licensing.IAuthorizationBrowser, MacAuthorizationBrowser>();
-        services.AddSingleton<Eldalia.Core.Licensing.ILicenseStore>(sp => sp.GetRequiredService<MacSettings>());
-        services.AddSingleton(Eldalia.Core.Licensing.LicenseEndpointResolver.Resolve());
-        services.AddSingleton(new Eldalia.Core.Licensing.LicenseKeyValidator(
+        services.AddSingleton<IAuthorizationBrowser, MacAuthorizationBrowser>();
+        services.AddSingleton<ILicenseStore>(sp => sp.GetRequiredService<MacSettings>());
+        services.AddSingleton(LicenseEndpointResolver.Resolve());
+        services.AddSingleton(new LicenseKeyValidator(
             "-----BEGIN PUBLIC KEY-----\nMIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEA0JUEabC+3k0Oe2arF001\n5DswotC9jYBaoKWDqVDVSCObzCA0uJc9AOUUgA1Noh4HdYVZKbptqJ4h9RI5IMAA\n3MwYLZJhHtkZlh1CGH8gCq7D9FHLg5LRGLUNpjX6Bj9r3Rhy5bU7Hu3JlU+5yrSV\n06dKCqM7JsHnX+hdJ+EKZpiQzaQEOAWCPkvivdjmjYxCpnECVboyn6qAvgYIMCgb\nQaydZMgVoIViOv0R8G7EwRP82LSnmlBaIbU+LQsYPTO3LYxQVjSrFrD0WBIeS0FT\n1ZNJY4yetvNM4ps5ie8G7al888PCXptAe2g+Mk2QRsopqXFAIgkYYYkMvBBRkcft\nmQIDAQAB\n-----END PUBLIC KEY-----"));
-        services.AddSingleton(sp => new Eldalia.Core.Licensing.OAuthLicenseProvider(
+        services.AddSingleton(sp => new OAuthLicenseProvider(
             new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) },
-            sp.GetRequiredService<Eldalia.Core.Licensing.IAuthorizationBrowser>(),
-            sp.GetRequiredService<Eldalia.Core.Licensing.ILicenseStore>(),
-            sp.GetRequiredService<Eldalia.Core.Licensing.LicenseEndpoints>(),
-            sp.GetRequiredService<Eldalia.Core.Licensing.LicenseKeyValidator>(),
+            sp.GetRequiredService<IAuthorizationBrowser>(),
+            sp.GetRequiredService<ILicenseStore>(),
+            sp.GetRequiredService<LicenseEndpoints>(),
+            sp.GetRequiredService<LicenseKeyValidator>(),
             TimeProvider.System));
-        services.AddSingleton<ILicenseProvider>(sp => sp.GetRequiredService<Eldalia.Core.Licensing.OAuthLicenseProvider>());
-        services.AddSingleton<Eldalia.Core.Licensing.ILicenseSignIn>(sp => sp.GetRequiredService<Eldalia.Core.Licensing.OAuthLicenseProvider>());
+        services.AddSingleton<ILicenseProvider>(sp => sp.GetRequiredService<OAuthLicenseProvider>());
+        services.AddSingleton<ILicenseSignIn>(sp => sp.GetRequiredService<OAuthLicenseProvider>());
         services.AddSingleton<IOpaqueClient, NativeOpaqueClient>();
         services.AddSingleton<ICloudBackupService>(sp => new CloudBackupService(new System.Net.Http.HttpClient
             {
@@ -52,9 +52,9 @@ internal static class ServiceRegistration
             sp.GetRequiredService<IAegisVaultService>(),
             sp.GetRequiredService<ILicenseProvider>()));
         services.AddSingleton<ICloudBackupSettings>(sp => sp.GetRequiredService<MacSettings>());
-        services.AddSingleton<Eldalia.Core.CloudBackup.ICloudBackupUi, Eldalia.Mac.Platform.MacCloudBackupUi>();
+        services.AddSingleton<ICloudBackupUi, MacCloudBackupUi>();
         services.AddSingleton<CloudSyncService>();
-        services.AddSingleton<Eldalia.Core.Services.IUnlockHandler>(sp => sp.GetRequiredService<CloudSyncService>());
+        services.AddSingleton<IUnlockHandler>(sp => sp.GetRequiredService<CloudSyncService>());
         services.AddSingleton<CloudBackupFlow>();
     }
 }

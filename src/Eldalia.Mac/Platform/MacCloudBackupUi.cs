@@ -30,7 +30,7 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
             var button = NSButton.CreateButton(text, () =>
             {
                 choice = value;
-                Dialogs.Dismiss(alert, 1000);
+                Dialogs.Dismiss(alert, Dialogs.First);
             });
             button.BezelStyle = NSBezelStyle.Rounded;
             stack.AddArrangedSubview(button);
@@ -70,7 +70,7 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
                 "Create cloud password",
                 "Choose a password of at least 12 characters. " +
                 "It encrypts your backup on this device and cannot be recovered if you forget it.",
-                primaryText, confirm: true, minimumLength: 12)
+                primaryText, confirm: true, minimumLength: CloudPasswordPolicy.MinLength)
             : Dialogs.PasswordAsync("Cloud password", "Enter your cloud password.",
                 primaryText, confirm: false, minimumLength: 0);
 
@@ -115,8 +115,8 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
         var result = await Dialogs.RunAsync(alert);
         return result switch
         {
-            1000 => SignInPromptChoice.SignIn,
-            1001 => SignInPromptChoice.SignUp,
+            Dialogs.First => SignInPromptChoice.SignIn,
+            Dialogs.Second => SignInPromptChoice.SignUp,
             _ => SignInPromptChoice.NotNow
         };
     }
@@ -131,7 +131,7 @@ public sealed class MacCloudBackupUi : ICloudBackupUi
         };
         alert.AddButton("Sign up");
         alert.AddButton("Not now");
-        return await Dialogs.RunAsync(alert) == 1000;
+        return await Dialogs.RunAsync(alert) == Dialogs.First;
     }
 
     public IDisposable ShowSignInWaiting(Action cancel)

@@ -121,8 +121,7 @@ public sealed class MainWindowController : NSWindowController
         public override bool ShouldSelectItem(NSOutlineView outlineView, NSObject item) =>
             item is SidebarNode { Level: SidebarLevel.Account };
 
-        public override System.Runtime.InteropServices.NFloat GetRowHeight(NSOutlineView outlineView, NSObject item) =>
-            item is SidebarNode { Level: SidebarLevel.Category } ? 30 : 30;
+        public override System.Runtime.InteropServices.NFloat GetRowHeight(NSOutlineView outlineView, NSObject item) => 30;
 
         public override NSTableRowView RowViewForItem(NSOutlineView outlineView, NSObject item) => new BrandRowView();
 

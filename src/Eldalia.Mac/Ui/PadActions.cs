@@ -16,7 +16,7 @@ public sealed class PadActions(
     IQrEncoder qrEncoder,
     IQrDecoder qrDecoder,
     IAegisVaultService aegis,
-    Eldalia.Mac.Platform.IClipboardService clipboard)
+    IClipboardService clipboard)
 {
     public async Task AddFromSetupKeyAsync()
     {

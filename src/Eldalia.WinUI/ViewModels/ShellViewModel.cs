@@ -88,7 +88,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     }
                     break;
                 case WelcomeChoice.SignUp:
-                    await Windows.System.Launcher.LaunchUriAsync(new System.Uri("https://customer.example/Signup/SIGNUP_ID_PLACEHOLDER"));
+                    await Windows.System.Launcher.LaunchUriAsync(new Uri("https://customer.example/Signup/SIGNUP_ID_PLACEHOLDER"));
                     break;
                 default:
                     SettingsStore.WelcomeShown = true;
@@ -96,8 +96,8 @@ public sealed partial class ShellViewModel : ObservableObject
             }
         }
     }
-    [RelayCommand]
     /// <summary>Prompts for the master password — deferred from launch — so the vault and pads can be used.</summary>
+    [RelayCommand]
     private async Task UnlockAsync()
     {
         if (await _vaultLock.EnsureUnlockedAsync() && Detail.Pad is not null)
@@ -184,8 +184,8 @@ public sealed partial class ShellViewModel : ObservableObject
         node.Pad.AccountNameDisplay = newName;
         await _repository.SaveAsync(node.Pad);
     }
-    [RelayCommand]
     /// <summary>Opens the cloud backup page.</summary>
+    [RelayCommand]
     private Task OpenCloudBackupAsync()
     {
         return _cloudBackup.ShowAsync();
@@ -198,7 +198,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return;
         }
         var dialog = new SetupKeyDialog();
-        if (await _dialogs.ShowAsync(dialog) != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
+        if (await _dialogs.ShowAsync(dialog) != ContentDialogResult.Primary)
         {
             return;
         }
@@ -215,8 +215,8 @@ public sealed partial class ShellViewModel : ObservableObject
         };
         await _repository.AddAsync(pad, dialog.SetupKey);
     }
-    [RelayCommand]
     /// <summary>Decodes a QR image and adds the otpauth pad inside.</summary>
+    [RelayCommand]
     private async Task AddFromQrImageAsync()
     {
         if (!await _vaultLock.EnsureUnlockedAsync())
@@ -254,8 +254,8 @@ public sealed partial class ShellViewModel : ObservableObject
             await _dialogs.ShowMessageAsync("Unsupported QR code", "The QR code is not a valid otpauth setup code.");
         }
     }
-    [RelayCommand]
     /// <summary>Imports an Aegis vault export — encrypted with a password, or plain JSON.</summary>
+    [RelayCommand]
     private async Task AddFromAegisAsync()
     {
         if (!await _vaultLock.EnsureUnlockedAsync())
@@ -319,7 +319,7 @@ public sealed partial class ShellViewModel : ObservableObject
         while (true)
         {
             var dialog = new AegisUnlockDialog();
-            if (await _dialogs.ShowAsync(dialog) != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
+            if (await _dialogs.ShowAsync(dialog) != ContentDialogResult.Primary)
             {
                 return null;
             }

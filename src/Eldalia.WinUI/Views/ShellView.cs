@@ -6,16 +6,20 @@
  * rename, which Enter or losing focus commits and Escape cancels. Sidebar widths the user sets by
  * dragging are saved to SettingsStore.PaneWidth.
  */
+using System.ComponentModel;
+using Eldalia.WinUI.Services;
+using Eldalia.WinUI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml.Input;
 
 namespace Eldalia.WinUI.Views
 {
-    public sealed partial class ShellView : global::Microsoft.UI.Xaml.Controls.UserControl
+    public sealed partial class ShellView : UserControl
     {
         public ShellView()
         {
             this.InitializeComponent();
-            this.ViewModel = App.Services.GetRequiredService<global::Eldalia.WinUI.ViewModels.ShellViewModel>();
+            this.ViewModel = App.Services.GetRequiredService<ShellViewModel>();
             // The tree gets its items from ViewModel.Categories, so the constructor must resolve
             // ViewModel before this line.
             PadTree.ItemsSource = ViewModel.Categories;
@@ -24,20 +28,20 @@ namespace Eldalia.WinUI.Views
             ViewModel.PropertyChanged += OnViewModelPropertyChanged;
         }
 
-        public global::Eldalia.WinUI.ViewModels.ShellViewModel ViewModel { get; }
+        public ShellViewModel ViewModel { get; }
 
-        private async void OnLoaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        private async void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Visibility is applied before the tick service starts and before InitializeAsync, so
             // the sidebar reflects HasAnyPads as it stands at load.
             UpdateSidebarVisibility();
-            App.Services.GetRequiredService<global::Eldalia.WinUI.Services.OtpTickService>().Start();
+            App.Services.GetRequiredService<OtpTickService>().Start();
             await ViewModel.InitializeAsync();
         }
 
-        private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(global::Eldalia.WinUI.ViewModels.ShellViewModel.HasAnyPads))
+            if (e.PropertyName == nameof(ShellViewModel.HasAnyPads))
             {
                 UpdateSidebarVisibility();
             }
@@ -46,44 +50,44 @@ namespace Eldalia.WinUI.Views
         private void UpdateSidebarVisibility()
         {
             var hasPads = ViewModel.HasAnyPads;
-            SidebarRoot.Visibility = hasPads ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-            PaneSplitter.Visibility = hasPads ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+            SidebarRoot.Visibility = hasPads ? Visibility.Visible : Visibility.Collapsed;
+            PaneSplitter.Visibility = hasPads ? Visibility.Visible : Visibility.Collapsed;
             // A shown sidebar has a 220-pixel floor and takes the stored width. With PaneWidth 300
             // the column is 300 wide. Without pads, both the floor and the width are 0, so the
             // column takes no space.
             SidebarColumn.MinWidth = hasPads ? 220 : 0;
             SidebarColumn.Width = hasPads
-                ? new Microsoft.UI.Xaml.GridLength(global::Eldalia.WinUI.Services.SettingsStore.PaneWidth)
-                : new Microsoft.UI.Xaml.GridLength(0);
+                ? new GridLength(SettingsStore.PaneWidth)
+                : new GridLength(0);
         }
 
-        private void OnSidebarSizeChanged(object sender, Microsoft.UI.Xaml.SizeChangedEventArgs e)
+        private void OnSidebarSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Requiring IsLoaded skips sizes reported during the first layout. Requiring a
             // positive width stops a collapsed sidebar's 0 from overwriting the saved width.
             if (IsLoaded && e.NewSize.Width > 0)
             {
-                global::Eldalia.WinUI.Services.SettingsStore.PaneWidth = e.NewSize.Width;
+                SettingsStore.PaneWidth = e.NewSize.Width;
             }
         }
 
-        private void OnTreeItemInvoked(Microsoft.UI.Xaml.Controls.TreeView sender, Microsoft.UI.Xaml.Controls.TreeViewItemInvokedEventArgs args)
+        private void OnTreeItemInvoked(TreeView sender, TreeViewItemInvokedEventArgs args)
         {
-            ViewModel.SelectNode(args.InvokedItem as global::Eldalia.WinUI.ViewModels.SidebarNode);
+            ViewModel.SelectNode(args.InvokedItem as SidebarNode);
         }
 
-        private void OnNodeDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
+        private void OnNodeDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
         {
-            if (sender is Microsoft.UI.Xaml.FrameworkElement element
-                && element.DataContext is global::Eldalia.WinUI.ViewModels.SidebarNode node)
+            if (sender is FrameworkElement element
+                && element.DataContext is SidebarNode node)
             {
                 node.BeginEdit();
             }
         }
 
-        private void OnEditKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+        private void OnEditKeyDown(object sender, KeyRoutedEventArgs e)
         {
-            if (sender is not Microsoft.UI.Xaml.Controls.TextBox textBox)
+            if (sender is not TextBox textBox)
             {
                 return;
             }
@@ -97,7 +101,7 @@ namespace Eldalia.WinUI.Views
             {
                 // Escape commits the node's current Title rather than the typed text, which
                 // discards the edit.
-                if (textBox.DataContext is global::Eldalia.WinUI.ViewModels.SidebarNode node)
+                if (textBox.DataContext is SidebarNode node)
                 {
                     node.CommitEdit(node.Title);
                     e.Handled = true;
@@ -105,19 +109,19 @@ namespace Eldalia.WinUI.Views
             }
         }
 
-        private void OnEditLostFocus(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void OnEditLostFocus(object sender, RoutedEventArgs e)
         {
-            if (sender is Microsoft.UI.Xaml.Controls.TextBox textBox)
+            if (sender is TextBox textBox)
             {
                 Commit(textBox);
             }
         }
 
-        private static void Commit(Microsoft.UI.Xaml.Controls.TextBox textBox)
+        private static void Commit(TextBox textBox)
         {
             // The IsEditing check means a LostFocus after Enter or Escape commits nothing more
             // once the node has left editing.
-            if (textBox.DataContext is global::Eldalia.WinUI.ViewModels.SidebarNode node && node.IsEditing)
+            if (textBox.DataContext is SidebarNode node && node.IsEditing)
             {
                 node.CommitEdit(textBox.Text);
             }

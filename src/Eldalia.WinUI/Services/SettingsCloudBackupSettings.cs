@@ -39,8 +39,8 @@ public sealed class SettingsCloudBackupSettings : ICloudBackupSettings
     /// </summary>
     public string? SyncPasswordBlob
     {
-        get => SettingsStore.CloudSyncPassword;
-        set => SettingsStore.CloudSyncPassword = value;
+        get => SettingsStore.CloudSyncPasswordBlob;
+        set => SettingsStore.CloudSyncPasswordBlob = value;
     }
 
     /// <summary>

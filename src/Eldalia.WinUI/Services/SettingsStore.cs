@@ -82,7 +82,7 @@ public static class SettingsStore
     /// Persisted automatic-cloud-sync backup password, as the sync service
     /// stores it: wrapped under the vault key, never in plain text.
     /// </summary>
-    public static string? CloudSyncPassword
+    public static string? CloudSyncPasswordBlob
     {
         get => GetString("cloud-sync-password");
         set => Set("cloud-sync-password", value);
